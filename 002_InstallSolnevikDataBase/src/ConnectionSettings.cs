@@ -28,8 +28,7 @@ namespace InstallSolnevikDataBase
         }
 
         /// <summary>
-        /// The newDatabase argument is not stored; NewDataBase stays false until set through the
-        /// property. MembershipName and MembershipPassword are also left null here.
+        /// MembershipName and MembershipPassword are left null here.
         /// </summary>
         public ConnectionSettings(string server, string userName, string password, string dataBaseName, AuthenticateConnection authentication, bool newDatabase)
         {
@@ -38,6 +37,7 @@ namespace InstallSolnevikDataBase
             this.password = password;
             this.dataBaseName = dataBaseName;
             this.authenticate = authentication;
+            this.newDataBase = newDatabase;
         }
 
 

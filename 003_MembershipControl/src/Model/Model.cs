@@ -66,6 +66,17 @@ namespace MembershipControl.Model
         public virtual ICollection<Role> Roles { get; set; }
     }
 
+    public class Role
+    {
+        [Key]
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public string DisplayName { get; set; }
+        public string Description { get; set; }
+
+        public virtual ICollection<User> Users { get; set; }
+    }
+
     public class UserProfile : IDisposable
     {
         [Key]
