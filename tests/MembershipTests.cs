@@ -1,4 +1,5 @@
 using System;
+using System.Data.SqlClient;
 using System.Linq;
 using MembershipControl;
 using MembershipControl.Model;
@@ -34,9 +35,11 @@ namespace Tests
 
             MembershipService.CreateRole("ali-role");
             MembershipService.AddUserToRole("ali", "ali-role");
+            Assert.True(MembershipService.IsUserInRole("ali", "ali-role"));
             MembershipService.DeleteUser("ali");
             Assert.False(MembershipService.UserExists("ali"));
-            Assert.Empty(new MembershipDataContext().Roles.Single(r => r.Name == "ali-role").Users);
+            Assert.Equal(0, new MembershipDataContext().Database.SqlQuery<int>(
+                "SELECT COUNT(*) FROM UserInRoles WHERE User_Id = @id", new SqlParameter("@id", ali.Id)).Single());
         }
 
         [Fact]
@@ -62,7 +65,7 @@ namespace Tests
             var viewer = MembershipService.GetRole("viewer");
             Assert.Equal(("Viewer", "Reads only"), (viewer.DisplayName, viewer.Description));
             Assert.Equal("Editor", MembershipService.GetRole("editor").DisplayName);
-            Assert.Throws<Exception>(() => MembershipService.CreateRole("Admin"));
+            Assert.Equal("نقش Admin قبلا ثبت شده است", Assert.Throws<Exception>(() => MembershipService.CreateRole("Admin")).Message);
 
             MembershipService.CreateUser("maryam", "pw");
             MembershipService.CreateUser("hamid", "pw");

@@ -52,17 +52,17 @@ namespace SqlServerStandIn
             return statements.Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
         }
 
-        /// <summary>Applies change to the parts of sql outside string literals; the flag tells
-        /// whether a literal follows the part.</summary>
-        public static string Code(string sql, Func<string, bool, string> change)
+        /// <summary>Applies change to the parts of sql outside string literals; the flags tell
+        /// whether a literal stands before and after the part.</summary>
+        public static string Code(string sql, Func<string, bool, bool, string> change)
         {
             var result = new StringBuilder();
             int i = 0;
             while (i < sql.Length)
             {
                 int quote = sql.IndexOf('\'', i);
-                if (quote < 0) { result.Append(change(sql.Substring(i), false)); break; }
-                result.Append(change(sql.Substring(i, quote - i), true));
+                if (quote < 0) { result.Append(change(sql.Substring(i), i > 0, false)); break; }
+                result.Append(change(sql.Substring(i, quote - i), i > 0, true));
                 int end = quote + 1;
                 while (end < sql.Length && !(sql[end] == '\'' && (end + 1 == sql.Length || sql[end + 1] != '\''))) end += sql[end] == '\'' ? 2 : 1;
                 result.Append(sql, quote, Math.Min(end, sql.Length - 1) - quote + 1);
@@ -76,9 +76,10 @@ namespace SqlServerStandIn
             if (Regex.IsMatch(sql, @"^CREATE\s+TABLE\b", Options)) sql = CreateTable(sql);
             sql = Regex.Replace(sql, @"^CREATE\s+(UNIQUE\s+)?(?:(?:NON)?CLUSTERED\s+)?INDEX\s+\[?(\w+)\]?\s+ON\s+\[?(\w+)\]?",
                 "CREATE $1INDEX [$3_$2] ON [$3]", Options);
-            sql = Code(sql, (code, literal) =>
+            sql = Code(sql, (code, afterLiteral, beforeLiteral) =>
             {
-                if (literal) code = Regex.Replace(code, @"(?<![\w@\]])N$", "");
+                if (afterLiteral) code = Regex.Replace(code, @"^(\s*)\+", "$1||");
+                if (beforeLiteral) code = Regex.Replace(Regex.Replace(code, @"(?<![\w@\]])N$", ""), @"\+(\s*)$", "||$1");
                 code = Regex.Replace(code, @"\b0x([0-9A-F]*)", "X'$1'", Options);
                 code = Regex.Replace(code, @"\bINSERT\s+(?!INTO\b)", "INSERT INTO ", Options);
                 code = Regex.Replace(code, @"(?<!\bON\s+)\bDELETE\s+(?!FROM\b)", "DELETE FROM ", Options);
@@ -89,7 +90,6 @@ namespace SqlServerStandIn
                 return Regex.Replace(code, @"\bINFORMATION_SCHEMA\.TABLES\b",
                     "(SELECT 'dbo' AS TABLE_SCHEMA, name AS TABLE_NAME, 'BASE TABLE' AS TABLE_TYPE FROM sqlite_master WHERE type = 'table')", Options);
             });
-            sql = Regex.Replace(sql, @"'\s*\+|\+\s*(?=')", m => m.Value.Replace("+", "||"));
             var top = Regex.Match(sql, @"^SELECT\s+TOP\s*\(\s*(\d+)\s*\)", Options);
             if (top.Success) sql = "SELECT" + sql.Substring(top.Length) + " LIMIT " + top.Groups[1].Value;
             return sql;
@@ -162,7 +162,7 @@ namespace SqlServerStandIn
 
         void Statement(string sql, Dictionary<string, object> parameters, byte done)
         {
-            sql = Rewrite.Code(sql, (code, literal) => Regex.Replace(code, @"\[dbo\]\.|\bdbo\.", "", Options)).Trim();
+            sql = Rewrite.Code(sql, (code, afterLiteral, beforeLiteral) => Regex.Replace(code, @"\[dbo\]\.|\bdbo\.", "", Options)).Trim();
             Match m;
             string Name() => m.Groups[1].Value;
             if ((m = Regex.Match(sql, @"^USE\s+\[?([^\]]+?)\]?$", Options)).Success) Use(Name());
@@ -260,15 +260,13 @@ namespace SqlServerStandIn
             {
                 if (types[i] == null) try { types[i] = reader.GetDataTypeName(i).ToLowerInvariant(); } catch (Exception) { types[i] = "text"; }
                 types[i] = bit && types[i] == "integer" ? "bit" : types[i].Contains("int") ? "int" : types[i].Contains("bit") ? "bit"
-                    : types[i].Contains("date") ? "date" : types[i].Contains("real") || types[i].Contains("float") ? "float"
-                    : types[i].Contains("bin") || types[i].Contains("blob") ? "binary" : "text";
+                    : types[i].Contains("date") ? "date" : types[i].Contains("bin") || types[i].Contains("blob") ? "binary" : "text";
                 meta.Write(new byte[] { 0, 0, 0, 0, 1, 0 });
                 meta.Write(types[i] switch
                 {
                     "int" => new byte[] { 0x26, 4 },
                     "bit" => new byte[] { 0x68, 1 },
                     "date" => new byte[] { 0x6F, 8 },
-                    "float" => new byte[] { 0x6D, 8 },
                     "binary" => new byte[] { 0xA5, 0xFF, 0xFF },
                     _ => new byte[] { 0xE7, 0xFF, 0xFF, 0x09, 0x04, 0xD0, 0x00, 0x34 },
                 });
@@ -296,7 +294,6 @@ namespace SqlServerStandIn
             {
                 case "int": output.WriteByte(4); output.Write(BitConverter.GetBytes(Convert.ToInt32(value))); return;
                 case "bit": output.WriteByte(1); output.WriteByte((byte)(Convert.ToInt64(value) != 0 ? 1 : 0)); return;
-                case "float": output.WriteByte(8); output.Write(BitConverter.GetBytes(Convert.ToDouble(value))); return;
                 case "date":
                     var d = DateTime.Parse(Convert.ToString(value, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
                     output.WriteByte(8);

@@ -8,7 +8,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading;
 using Microsoft.Data.Sqlite;
 
@@ -257,14 +256,13 @@ namespace SqlServerStandIn
             byte type = r.ReadByte();
             switch (type)
             {
-                case 0x26: case 0x68: case 0x6D: case 0x6F:
+                case 0x26: case 0x68: case 0x6F:
                     {
                         r.ReadByte();
                         int len = r.ReadByte();
                         if (len == 0) return DBNull.Value;
                         var b = r.ReadBytes(len);
                         if (type == 0x6F) return FromDateTime(b);
-                        if (type == 0x6D) return len == 4 ? BitConverter.ToSingle(b) : BitConverter.ToDouble(b);
                         return len switch { 1 => b[0], 2 => BitConverter.ToInt16(b), 4 => BitConverter.ToInt32(b), _ => (object)BitConverter.ToInt64(b) };
                     }
                 case 0x2A:
@@ -277,10 +275,10 @@ namespace SqlServerStandIn
                         int days = b[len - 3] | (b[len - 2] << 8) | (b[len - 1] << 16);
                         return new DateTime(1, 1, 1).AddDays(days).AddTicks(time * (long)Math.Pow(10, 7 - scale));
                     }
-                case 0xE7: case 0xA5: case 0xA7:
+                case 0xE7: case 0xA5:
                     {
                         int max = r.ReadUInt16();
-                        if (type != 0xA5) r.ReadBytes(5);
+                        if (type == 0xE7) r.ReadBytes(5);
                         byte[] b;
                         if (max == 0xFFFF)
                         {
@@ -295,7 +293,7 @@ namespace SqlServerStandIn
                             if (len == 0xFFFF) return DBNull.Value;
                             b = r.ReadBytes(len);
                         }
-                        return type == 0xA5 ? b : type == 0xE7 ? Encoding.Unicode.GetString(b) : (object)Encoding.Latin1.GetString(b);
+                        return type == 0xA5 ? b : Encoding.Unicode.GetString(b);
                     }
                 case 0x63:
                     {
