@@ -13,7 +13,7 @@ namespace SqlServerStandIn
 {
     static class Rewrite
     {
-        const RegexOptions Options = RegexOptions.IgnoreCase | RegexOptions.Singleline;
+        internal const RegexOptions Options = RegexOptions.IgnoreCase | RegexOptions.Singleline;
 
         /// <summary>Splits a batch into statements: on ';' and before the SELECT that EF puts
         /// straight after an INSERT ... VALUES (...).</summary>
@@ -158,7 +158,7 @@ namespace SqlServerStandIn
 
     partial class Session
     {
-        const RegexOptions Options = RegexOptions.IgnoreCase | RegexOptions.Singleline;
+        const RegexOptions Options = Rewrite.Options;
 
         void Statement(string sql, Dictionary<string, object> parameters, byte done)
         {
@@ -237,11 +237,10 @@ namespace SqlServerStandIn
             foreach (var p in parameters)
                 cmd.Parameters.AddWithValue(p.Key, p.Value is DateTime d ? d.ToString("yyyy-MM-dd HH:mm:ss.fffffff", CultureInfo.InvariantCulture) : p.Value);
             using var reader = cmd.ExecuteReader();
-            var command = Regex.Match(sql, @"^\w+").Value.ToUpperInvariant();
             if (reader.FieldCount == 0)
             {
-                bool dml = command == "INSERT" || command == "UPDATE" || command == "DELETE";
-                Done(done, (ushort)(dml ? 0x11 : 0x01), (ushort)(command == "INSERT" ? 0xC3 : command == "DELETE" ? 0xC4 : command == "UPDATE" ? 0xC5 : 0), dml ? reader.RecordsAffected : 0);
+                ushort command = Regex.Match(sql, @"^\w+").Value.ToUpperInvariant() switch { "INSERT" => 0xC3, "DELETE" => 0xC4, "UPDATE" => 0xC5, _ => 0 };
+                Done(done, (ushort)(command != 0 ? 0x11 : 0x01), command, command != 0 ? reader.RecordsAffected : 0);
                 return;
             }
             var rows = new List<object[]>();

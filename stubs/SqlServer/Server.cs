@@ -118,22 +118,22 @@ namespace SqlServerStandIn
             lock (this) { conn?.Dispose(); conn = null; transaction = null; }
         }
 
+        /// <summary>Reads packets up to end-of-message; the status is the first packet's, where
+        /// the reset bit stands.</summary>
         byte ReadMessage(out byte status, out byte[] data)
         {
             var message = new MemoryStream();
-            byte type;
-            var first = true;
-            byte firstStatus = 0;
+            byte[] header;
+            byte? first = null;
             do
             {
-                var header = ReadExactly(8);
-                type = header[0]; status = header[1];
-                if (first) { firstStatus = status; first = false; }
+                header = ReadExactly(8);
+                first ??= header[1];
                 message.Write(ReadExactly(((header[2] << 8) | header[3]) - 8));
-            } while ((status & 0x01) == 0);
-            status = firstStatus;
+            } while ((header[1] & 0x01) == 0);
+            status = first.Value;
             data = message.ToArray();
-            return type;
+            return header[0];
         }
 
         byte[] ReadExactly(int count)
@@ -222,10 +222,10 @@ namespace SqlServerStandIn
             EnvChange(1, BVarChar(database), BVarChar(old));
         }
 
-        static int Execute(SqliteConnection connection, string sql)
+        static void Execute(SqliteConnection connection, string sql)
         {
             using var cmd = new SqliteCommand(sql, connection);
-            return cmd.ExecuteNonQuery();
+            cmd.ExecuteNonQuery();
         }
 
         void Batch(byte[] data)
