@@ -53,6 +53,12 @@ namespace Tests
             Assert.True(MembershipService.ChangePassword("sara", "old", "new"));
             Assert.True(MembershipService.ValidateUser("sara", "new"));
             Assert.False(MembershipService.ValidateUser("sara", "old"));
+
+            MembershipService.CreateUser("parisa", "سلام");
+            MembershipService.CreateUser("leila", "سلام");
+            Assert.True(MembershipService.ValidateUser("parisa", "سلام"));
+            Assert.False(MembershipService.ValidateUser("parisa", "درود"));
+            Assert.NotEqual(MembershipService.GetUser("parisa").Password, MembershipService.GetUser("leila").Password);
         }
 
         [Fact]

@@ -15,6 +15,17 @@ namespace Tests
 
         static int Rows(int x) => new TilesDataContext().Tiles.Count(t => t.X == x);
 
+        /// <summary>Adds tiles osm/5/x/7, osm/5/(x+1)/7, ... dated as given, all pointing at one image [1].</summary>
+        static void AddSharing(int x, params DateTime[] dates)
+        {
+            var db = new TilesDataContext();
+            var provider = db.Providers.Single(p => p.SourceName == "osm");
+            var image = new ImageTileSource { Image = new byte[] { 1 } };
+            foreach (var date in dates)
+                db.Tiles.Add(new Tile { X = x++, Y = 7, ZoomLevel = 5, Date = date, Provider = provider, ImageTileSource = image });
+            db.SaveChanges();
+        }
+
         [Fact]
         public void DbCacheStoresGetsAndRemovesTiles()
         {
@@ -45,6 +56,11 @@ namespace Tests
             Assert.Equal(new byte[] { 2 }, new TileService().GetTileImage("osm/5/100/7"));
             Assert.Equal(1, Rows(100));
             Assert.False(service.AddOrUpdateTile("nosuch/5/100/7", new byte[] { 1 }));
+
+            AddSharing(106, DateTime.Now, DateTime.Now);
+            Assert.True(new TileService().AddOrUpdateTile("osm/5/106/7", new byte[] { 2 }));
+            Assert.Equal(new byte[] { 2 }, new TileService().GetTileImage("osm/5/106/7"));
+            Assert.Equal(new byte[] { 1 }, new TileService().GetTileImage("osm/5/107/7"));
         }
 
         [Fact]
@@ -74,6 +90,11 @@ namespace Tests
             Assert.Equal(1, Rows(102));
             Assert.Equal(new byte[] { 8 }, new TileService().GetTileImage("osm/5/102/7"));
             Assert.False(new TileService().SetTile("nosuch/5/102/7", new byte[] { 8 }));
+
+            AddSharing(108, DateTime.Now, DateTime.Now);
+            Assert.True(new TileService().SetTile("osm/5/108/7", new byte[] { 2 }));
+            Assert.Equal(new byte[] { 2 }, new TileService().GetTileImage("osm/5/108/7"));
+            Assert.Equal(new byte[] { 1 }, new TileService().GetTileImage("osm/5/109/7"));
         }
 
         [Fact]
@@ -92,6 +113,15 @@ namespace Tests
             Assert.Equal(0, Rows(103));
             Assert.Equal(1, Rows(104));
             Assert.False(new TileService().RemovTileByCreatedDate(from, DateTime.Now, "nosuch"));
+
+            // A tile dated at a bound stays whole, and so does one outside the range that shares an image.
+            var day = DateTime.Today.AddDays(-30);
+            AddSharing(110, day);
+            AddSharing(111, day.AddHours(1), day.AddDays(-5));
+            Assert.True(new TileService().RemovTileByCreatedDate(day, day.AddDays(1), "osm", 5));
+            Assert.Equal(new byte[] { 1 }, new TileService().GetTileImage("osm/5/110/7"));
+            Assert.Equal(0, Rows(111));
+            Assert.Equal(new byte[] { 1 }, new TileService().GetTileImage("osm/5/112/7"));
         }
 
         [Fact]
@@ -102,6 +132,11 @@ namespace Tests
             Assert.True(new TileService().RemovTile("osm/5/105/7"));
             Assert.Equal(0, Rows(105));
             Assert.Null(new TilesDataContext().ImageTileSources.Find(imageId));
+
+            AddSharing(113, DateTime.Now, DateTime.Now);
+            Assert.True(new TileService().RemovTile("osm/5/113/7"));
+            Assert.Equal(0, Rows(113));
+            Assert.Equal(new byte[] { 1 }, new TileService().GetTileImage("osm/5/114/7"));
         }
     }
 }

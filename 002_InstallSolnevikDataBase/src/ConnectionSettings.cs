@@ -30,7 +30,7 @@ namespace InstallSolnevikDataBase
         /// <summary>
         /// MembershipName and MembershipPassword are left null here.
         /// </summary>
-        public ConnectionSettings(string server, string userName, string password, string dataBaseName, AuthenticateConnection authentication, bool newDatabase)
+        public ConnectionSettings(string server, string userName, string password, string dataBaseName, AuthenticateConnection authentication, bool newDatabase) : this()
         {
             this.server = server;
             this.userName = userName;

@@ -36,7 +36,7 @@ namespace InstallSolnevikDataBase
         {
             try
             {
-                SqlConnection sqlCon = new SqlConnection();
+                using SqlConnection sqlCon = new SqlConnection();
                 sqlCon.ConnectionString = settings.GetServerConnectionString();
                 sqlCon.Open();
                 // Going offline with immediate rollback ends other sessions on the database, so
@@ -169,7 +169,7 @@ namespace InstallSolnevikDataBase
         }
         public bool ExistDataBase(ConnectionSettings settings)
         {
-            SqlConnection sqlCon = new SqlConnection();
+            using SqlConnection sqlCon = new SqlConnection();
             try
             {
                 sqlCon.ConnectionString = settings.GetServerConnectionString();

@@ -17,9 +17,7 @@ namespace MembershipControl
                 if (UserExists(username))
                     throw new Exception(Resources.DuplicateUsername);
                 MembershipDataContext db = new MembershipDataContext();
-                System.Security.Cryptography.SHA1Managed sha = new System.Security.Cryptography.SHA1Managed();
-                byte[] hash = sha.ComputeHash(System.Text.Encoding.ASCII.GetBytes(password));
-                db.Users.Add(new User { UserName = username, Password = Encoding.ASCII.GetString(hash), Email = email, DateTime = DateTime.Now });
+                db.Users.Add(new User { UserName = username, Password = SHA1Hash.ComputeHash(password), Email = email, DateTime = DateTime.Now });
                 db.SaveChanges();
 
             }
@@ -89,7 +87,7 @@ namespace MembershipControl
                 var user = GetUser(username);
                 if (user != null)
                 {
-                    if (user.Password == SHA1Hash.ComputeHash(password))
+                    if (user.Password == SHA1Hash.ComputeHash(password, user.Password))
                         return true;
                     else
                         return false;
@@ -232,7 +230,7 @@ namespace MembershipControl
                 if (users.Any())
                 {
                     var user = users.First();
-                    if (user.Password == SHA1Hash.ComputeHash(password))
+                    if (user.Password == SHA1Hash.ComputeHash(password, user.Password))
                     {
                         user.Password = SHA1Hash.ComputeHash(newPassword);
                         db.SaveChanges();
@@ -314,13 +312,17 @@ namespace MembershipControl
             }
         }
     }
+    /// <summary>
+    /// Salted PBKDF2 (HMAC-SHA256) of the UTF-8 password, returned as salt$hash in Base64. With a
+    /// stored value its salt is taken again, so the result equals it only for the same password.
+    /// </summary>
     public static class SHA1Hash
     {
-        public static string ComputeHash(string str)
+        public static string ComputeHash(string str, string storedHash = null)
         {
-            System.Security.Cryptography.SHA1 sha = new System.Security.Cryptography.SHA1Managed();
-            var hash = sha.ComputeHash(Encoding.ASCII.GetBytes(str));
-            string HashString=Encoding.ASCII.GetString(hash);
+            string salt = storedHash?.Split('$')[0] ?? Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
+            var hash = System.Security.Cryptography.Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(str), Encoding.UTF8.GetBytes(salt), 600000, System.Security.Cryptography.HashAlgorithmName.SHA256, 32);
+            string HashString = salt + "$" + Convert.ToBase64String(hash);
             return HashString;
         }
     }

@@ -130,12 +130,14 @@ namespace DbCache.Services
                             db.SaveChanges();
                         }
                     }
-                    // After the cleanup at most one matching tile remains; an existing one has its
-                    // shared image bytes overwritten in place, which changes the image for every
-                    // tile that points at the same ImageTileSource row.
+                    // After the cleanup at most one matching tile remains; an existing one gets a
+                    // new image row when other tiles point at its ImageTileSource row, so their
+                    // images stay as they are.
                     var tileOnDb = GetTile(tileType);
                     if(tileOnDb!=null)
                     {
+                        if (tileOnDb.ImageTileSource.Tiles.Count > 1)
+                            tileOnDb.ImageTileSource = new ImageTileSource();
                         tileOnDb.ImageTileSource.Image = image;
                         tileOnDb.Date = DateTime.Now;
                         db.SaveChanges();
@@ -189,13 +191,12 @@ namespace DbCache.Services
                 if (zoomLevel > 0)
                 {
                     // Images go before tiles because the join needs the tile rows still present;
-                    // only images with exactly one tile in the range are deleted. The image query
-                    // uses inclusive bounds while the tile delete uses exclusive ones, so tiles
-                    // dated exactly at from or to are kept.
+                    // only images of tiles in the range that no other tile uses are deleted. Both
+                    // queries use exclusive bounds, so tiles dated exactly at from or to are kept.
                     db.Database.ExecuteSqlCommand(@"delete from ImageTileSources where Id in (
 select i.Id from [dbo].[ImageTileSources] as i
 inner join dbo.Tiles as t on i.Id = t.ImageTileSourceId
-where [Date] >= @from and [Date] <= @to and t.ZoomLevel = @zoomLevel and t.ProviderId = @pId  group by i.Id having(COUNT(i.id)=1));",
+where i.Id in (select ImageTileSourceId from dbo.Tiles where [Date] > @from and [Date] < @to and ZoomLevel = @zoomLevel and ProviderId = @pId)  group by i.Id having(COUNT(i.id)=1));",
                    new SqlParameter("from", from),
                    new SqlParameter("to", to),
                    new SqlParameter("pId", pId),
@@ -214,7 +215,7 @@ where [Date] >= @from and [Date] <= @to and t.ZoomLevel = @zoomLevel and t.Provi
                     db.Database.ExecuteSqlCommand(@"delete from ImageTileSources where Id in (
 select i.Id from [dbo].[ImageTileSources] as i
 inner join dbo.Tiles as t on i.Id = t.ImageTileSourceId
-where [Date] >= @from and [Date] <= @to and t.ProviderId = @pId  group by i.Id having(COUNT(i.id)=1));",
+where i.Id in (select ImageTileSourceId from dbo.Tiles where [Date] > @from and [Date] < @to and ProviderId = @pId)  group by i.Id having(COUNT(i.id)=1));",
                           new SqlParameter("from", from),
                           new SqlParameter("to", to),
                           new SqlParameter("pId", pId));
@@ -238,19 +239,18 @@ where [Date] >= @from and [Date] <= @to and t.ProviderId = @pId  group by i.Id h
         }
 
         /// <summary>
-        /// Unlike the other key-based methods, this parses and looks up the provider outside the
-        /// try, so a bad key or unknown source throws to the caller instead of returning false.
+        /// A bad key or unknown source throws inside the try, so false is returned.
         /// </summary>
         public bool RemovTile(string key)
         {
-            var tileType = Model.TileType.Pars(key);
-            var pId = db.Providers.Where(p => p.SourceName == tileType.SourceName).FirstOrDefault().Id;
             try
             {
+                var tileType = Model.TileType.Pars(key);
+                var pId = db.Providers.Where(p => p.SourceName == tileType.SourceName).FirstOrDefault().Id;
                 db.Database.ExecuteSqlCommand(@"delete from ImageTileSources where Id in (
 select i.Id from [dbo].[ImageTileSources] as i
 inner join dbo.Tiles as t on i.Id = t.ImageTileSourceId
-where t.X = @x and t.Y = @y and t.ZoomLevel = @z and t.ProviderId = @pId  group by i.Id having(COUNT(i.id)=1));",
+where i.Id in (select ImageTileSourceId from dbo.Tiles where X = @x and Y = @y and ZoomLevel = @z and ProviderId = @pId)  group by i.Id having(COUNT(i.id)=1));",
                  new SqlParameter("x", tileType.X),
                  new SqlParameter("y", tileType.Y),
                  new SqlParameter("pId", pId),
@@ -309,6 +309,8 @@ where t.X = @x and t.Y = @y and t.ZoomLevel = @z and t.ProviderId = @pId  group 
                         {
                             tile = tiles.First();
                             tile.Date = DateTime.Now;
+                            if (tile.ImageTileSource.Tiles.Count > 1)
+                                tile.ImageTileSource = image;
                             tile.ImageTileSource.Image = tileType.Image;
                             db.SaveChanges();
                             return true;

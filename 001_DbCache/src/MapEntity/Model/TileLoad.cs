@@ -13,8 +13,8 @@ namespace MapEntity.Model
         {
             try
             {
-                HttpWebResponse response = (HttpWebResponse)((HttpWebRequest)WebRequest.Create(uri)).GetResponse();
-                var stream = response.GetResponseStream();
+                using HttpWebResponse response = (HttpWebResponse)((HttpWebRequest)WebRequest.Create(uri)).GetResponse();
+                using var stream = response.GetResponseStream();
                 var contentLength = (int)response.ContentLength;
                 if (contentLength > 0)
                 {
