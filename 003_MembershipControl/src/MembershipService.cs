@@ -17,7 +17,7 @@ namespace MembershipControl
                 if (UserExists(username))
                     throw new Exception(Resources.DuplicateUsername);
                 MembershipDataContext db = new MembershipDataContext();
-                db.Users.Add(new User { UserName = username, Password = SHA1Hash.ComputeHash(password), Email = email, DateTime = DateTime.Now });
+                db.Users.Add(new User { UserName = username, Password = PasswordHash.ComputeHash(password), Email = email, DateTime = DateTime.Now });
                 db.SaveChanges();
 
             }
@@ -87,7 +87,7 @@ namespace MembershipControl
                 var user = GetUser(username);
                 if (user != null)
                 {
-                    if (user.Password == SHA1Hash.ComputeHash(password, user.Password))
+                    if (user.Password == PasswordHash.ComputeHash(password, user.Password))
                         return true;
                     else
                         return false;
@@ -230,9 +230,9 @@ namespace MembershipControl
                 if (users.Any())
                 {
                     var user = users.First();
-                    if (user.Password == SHA1Hash.ComputeHash(password, user.Password))
+                    if (user.Password == PasswordHash.ComputeHash(password, user.Password))
                     {
-                        user.Password = SHA1Hash.ComputeHash(newPassword);
+                        user.Password = PasswordHash.ComputeHash(newPassword);
                         db.SaveChanges();
                         return true;
                     }
@@ -316,14 +316,13 @@ namespace MembershipControl
     /// Salted PBKDF2 (HMAC-SHA256) of the UTF-8 password, returned as salt$hash in Base64. With a
     /// stored value its salt is taken again, so the result equals it only for the same password.
     /// </summary>
-    public static class SHA1Hash
+    public static class PasswordHash
     {
         public static string ComputeHash(string str, string storedHash = null)
         {
             string salt = storedHash?.Split('$')[0] ?? Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
             var hash = System.Security.Cryptography.Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(str), Encoding.UTF8.GetBytes(salt), 600000, System.Security.Cryptography.HashAlgorithmName.SHA256, 32);
-            string HashString = salt + "$" + Convert.ToBase64String(hash);
-            return HashString;
+            return salt + "$" + Convert.ToBase64String(hash);
         }
     }
 
