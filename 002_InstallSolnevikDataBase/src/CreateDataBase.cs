@@ -116,8 +116,8 @@ namespace InstallSolnevikDataBase
         /// </summary>
         public bool CheckServerAndLogin(ConnectionSettings settings)
         {
-            string connecString = settings.GetServerConnectionString();
-            SqlConnection sqlCon = new SqlConnection(connecString);
+            string connectionString = settings.GetServerConnectionString();
+            SqlConnection sqlCon = new SqlConnection(connectionString);
             try
             {
                 

@@ -45,7 +45,7 @@ namespace DbCache.Services
             try
             {
                 var tiles = db.Tiles.Where(t => t.Provider.SourceName == tileType.SourceName
-              && t.ZoomLevel == tileType.ZoomLevel && t.X == tileType.X && t.Y == tileType.Y); ;
+              && t.ZoomLevel == tileType.ZoomLevel && t.X == tileType.X && t.Y == tileType.Y);
 
                 return tiles;
 

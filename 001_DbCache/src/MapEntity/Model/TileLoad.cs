@@ -13,7 +13,7 @@ namespace MapEntity.Model
         {
             try
             {
-                using HttpWebResponse response = (HttpWebResponse)((HttpWebRequest)WebRequest.Create(uri)).GetResponse();
+                using HttpWebResponse response = (HttpWebResponse)WebRequest.Create(uri).GetResponse();
                 using var stream = response.GetResponseStream();
                 var contentLength = (int)response.ContentLength;
                 if (contentLength > 0)
